@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.DirectoryServices;
 
 public interface IFileConverter
@@ -37,4 +38,44 @@ public enum SolutionVersion
     VS2003  = 2,
     VS2005  = 3,
     VS2008  = 4,
+}
+
+public class Settings
+{
+    public readonly SolutionVersion OldVersion;
+    public readonly SolutionVersion NewVersion;
+    public readonly string FileName;
+    public readonly SettingsFlags Flags;
+    public readonly IDumpBin DumpBin;
+
+    public Settings(SolutionVersion oldVersion, SolutionVersion newVersion, string fileName, SettingsFlags flags, IDumpBin dumpBin)
+    {
+        this.OldVersion = oldVersion;
+        this.NewVersion = newVersion;
+        this.FileName = fileName;
+        this.Flags = flags;
+        this.DumpBin = dumpBin;
+    }
+}
+
+public static class Utility
+{
+    public static void MakeWritable(string fileName)
+    {
+        File.SetAttributes(fileName, File.GetAttributes(fileName) & ~FileAttributes.ReadOnly);
+    }
+
+    public static void Backup(IDumpBin dumpBin, string fileName)
+    {
+        File.Copy(fileName, fileName + ".bak", true);
+        dumpBin.WriteLine("Backed up \"{0}\" to \"{0}.bak\"", Path.GetFileName(fileName));
+    }
+
+    /// <summary>
+    /// Project files hold paths relative to the project's folder with Windows separators.
+    /// </summary>
+    public static string GetRealFileName(string directory, string fileName)
+    {
+        return Path.GetFullPath(Path.Combine(directory, fileName.Replace('\\', Path.DirectorySeparatorChar)));
+    }
 }
