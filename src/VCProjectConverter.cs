@@ -353,13 +353,16 @@ public class VCProjectConverter : IFileConverter
         {
             settings.DumpBin.WriteLine("\nAdding precompiled header...");
 
-            // New header is created only when missing, then registered under Header Files with
-            // UsePrecompiledHeader "3". This assumes that filter and a compiler tool exist.
+            // New header is created only when missing, then registered under Header Files, or
+            // under Files where there is no such filter, with UsePrecompiledHeader "3". This
+            // assumes a compiler tool exists.
             StreamWriter s = new StreamWriter(stdafxName);
             s.WriteLine("#pragma once\n");
             s.Close();
 
             XmlNode headerFiles = doc.DocumentElement.SelectSingleNode("//Filter[@Name='Header Files']");
+            if (headerFiles == null)
+                headerFiles = doc.DocumentElement.SelectSingleNode("//Files");
 
             XmlElement file = doc.CreateElement("File");
             XmlAttribute relativePath = doc.CreateAttribute("RelativePath");
@@ -385,19 +388,22 @@ public class VCProjectConverter : IFileConverter
         string line = null;
 
         // Collects names already in #using <...> lines, lowercased, so a re-run does not write
-        // duplicates. A line with "#using" but no '<' or '>' makes Substring throw, and a name
-        // repeated in the header makes Hashtable.Add throw.
+        // duplicates. A line with "#using" but no '<' and '>' after it, such as a comment, is
+        // skipped, and a name repeated in the header is kept once.
         while((line = sr.ReadLine()) != null)
         {
           int idx = line.IndexOf("#using");
           if(idx != -1)
           {
               idx = line.IndexOf("<", idx);
-              int endIdx = line.IndexOf(">", idx);
+              int endIdx = idx == -1 ? -1 : line.IndexOf(">", idx);
+
+              if(endIdx == -1)
+                  continue;
 
               string name = line.Substring(idx+1, endIdx-idx-1);
 
-              libs.Add(name.ToLower(), null);
+              libs[name.ToLower()] = null;
           }
         }
         sr.Close();

@@ -43,11 +43,13 @@ public class WszFileConverter : IFileConverter
         StreamReader sr = new StreamReader(settings.FileName);
         // Output goes to a side file, so the original stays intact until the final delete and
         // move. On an exception the .cvttmp file is left behind.
-        StreamWriter sw = new StreamWriter(settings.FileName + ".cvttmp", false);
+        StreamWriter sw = null;
         string line = null;
 
         try
         {
+            sw = new StreamWriter(settings.FileName + ".cvttmp", false);
+
             // The first line is copied unchanged; the version is expected on the second line. A
             // file shorter than two lines gives a null line and throws.
             sw.WriteLine(sr.ReadLine());
@@ -71,7 +73,8 @@ public class WszFileConverter : IFileConverter
         finally
         {
             sr.Close();
-            sw.Close();
+            if(sw != null)
+                sw.Close();
         }
 
 

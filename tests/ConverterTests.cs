@@ -133,7 +133,9 @@ public class ConverterTests : IDisposable
         Assert.DoesNotContain("Form.resX\"", text);
         Assert.Contains("RelativePath=\".\\Form.resX.cs\"", text);
 
-        // A second run over the same header writes no #using line again.
+        // A second run over the same header, now with a comment that mentions #using, writes no
+        // #using line again.
+        File.AppendAllText(Path.Combine(dir, "stdafx.h"), "// each reference gets a #using line\n");
         Write("App.vcproj", project);
         Assert.Equal(0, Run(file, "2003", "2002", "/SwapRefsAndUsings"));
         string stdafx = Read("stdafx.h");
