@@ -12,7 +12,7 @@ public static class ConverterFactory
             case ".vbproj":
                 return new VBProjectConverter();
             case ".vsz":
-                return new WszFileConverter();
+                return new VszFileConverter();
         }
 
         string err = string.Format(CultureInfo.CurrentCulture, "Files with the extension \"{0}\" cannot be converted.", ext);

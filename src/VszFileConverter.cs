@@ -2,22 +2,22 @@ using System;
 using System.IO;
 using System.Globalization;
 
-public class WszFileConverter : IFileConverter
+public class VszFileConverter : IFileConverter
 {
-    private class WszVersionInfo
+    private class VszVersionInfo
     {
         public readonly string VersionName;
         public readonly string Version;
 
-        public WszVersionInfo(string versionName, string version)
+        public VszVersionInfo(string versionName, string version)
         {
             this.VersionName = versionName;
             this.Version = version;
         }
     }
 
-    private static readonly WszVersionInfo OldInfo = new WszVersionInfo("VS.NET 2002", "VsWizardEngine");     
-    private static readonly WszVersionInfo NewInfo = new WszVersionInfo("VS.NET 2003", "VsWizardEngine.7.1");  
+    private static readonly VszVersionInfo OldInfo = new VszVersionInfo("VS.NET 2002", "VsWizardEngine");     
+    private static readonly VszVersionInfo NewInfo = new VszVersionInfo("VS.NET 2003", "VsWizardEngine.7.1");  
 
     public void Convert(Settings settings)
     {
@@ -35,8 +35,8 @@ public class WszFileConverter : IFileConverter
         }
 
         // Same two-way mapping as the VB converter, valid only after the range check above.
-        WszVersionInfo oldInfo = settings.OldVersion == SolutionVersion.VS2003 ? NewInfo : OldInfo;
-        WszVersionInfo newInfo = settings.NewVersion == SolutionVersion.VS2002 ? OldInfo : NewInfo;
+        VszVersionInfo oldInfo = settings.OldVersion == SolutionVersion.VS2003 ? NewInfo : OldInfo;
+        VszVersionInfo newInfo = settings.NewVersion == SolutionVersion.VS2002 ? OldInfo : NewInfo;
 
         settings.DumpBin.WriteLine("Converting \"{0}\" from version {1} to {2}... ", projectName, oldInfo.VersionName, newInfo.VersionName);
 
