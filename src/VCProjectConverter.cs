@@ -22,7 +22,7 @@ public class VCProjectConverter : IFileConverter
 
     /// <summary>
     /// Indexed by the numeric value of SolutionVersion, so slot 0 (Invalid) is null and the order
-    /// must follow the enum; getPi asserts the match.
+    /// must follow the enum; GetProjectInfo asserts the match.
     /// </summary>
     private static readonly ProjectInfo[] ProjectsInfo = new ProjectInfo[]
     {
@@ -135,8 +135,8 @@ public class VCProjectConverter : IFileConverter
         if((settings.Flags & SettingsFlags.CreateBackups) != 0)
             Utility.Backup(settings.DumpBin, settings.FileName);
 
-        ProjectInfo oldInfo = getPi(settings.OldVersion);
-        ProjectInfo newInfo = getPi(settings.NewVersion);
+        ProjectInfo oldInfo = GetProjectInfo(settings.OldVersion);
+        ProjectInfo newInfo = GetProjectInfo(settings.NewVersion);
 
         settings.DumpBin.WriteLine("Converting \"{0}\" from version {1} to {2}... ", projectName, oldInfo.VersionName, newInfo.VersionName);
 
@@ -309,9 +309,9 @@ public class VCProjectConverter : IFileConverter
         }
 
         // traverse .vsz files
-        XmlNodeList files2 = doc.DocumentElement.SelectNodes("//File[contains(@RelativePath, '.vsz')]");
+        XmlNodeList vszFiles = doc.DocumentElement.SelectNodes("//File[contains(@RelativePath, '.vsz')]");
 
-        foreach (XmlNode file in files2)
+        foreach (XmlNode file in vszFiles)
         {
             XmlAttribute relativePath = file.Attributes["RelativePath"];
 
@@ -346,8 +346,8 @@ public class VCProjectConverter : IFileConverter
 
     private void ConvertReferencesToUsings(Settings settings, ArrayList references, XmlDocument doc)
     {
-        string projectName = Path.GetDirectoryName(settings.FileName);
-        string stdafxName = Path.Combine(projectName, "stdafx.h");
+        string projectDirectory = Path.GetDirectoryName(settings.FileName);
+        string stdafxName = Path.Combine(projectDirectory, "stdafx.h");
 
         if (!File.Exists(stdafxName))
         {
@@ -423,7 +423,7 @@ public class VCProjectConverter : IFileConverter
         sw.Close();
     }
 
-    private static ProjectInfo getPi(SolutionVersion solVersion)
+    private static ProjectInfo GetProjectInfo(SolutionVersion solVersion)
     {
         // Throws IndexOutOfRange for values outside the table; Invalid maps to null, which fails
         // on the assert or later dereference.
